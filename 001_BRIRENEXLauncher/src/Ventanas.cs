@@ -116,7 +116,7 @@ internal static class Ventanas
             return Textos.T("licGracia", estado.MotivoDenegada ?? "", Math.Max(0, restan));
         }
         var u = Aplicacion.UltimaConsulta;
-        return u != null && u.Tipo == ResultadoConsulta.Valida
+        return u != null && u.Tipo == TipoConsulta.Ok
             ? Textos.T("licValida")
             : Textos.T("licSinComprobar");
     }

@@ -60,7 +60,7 @@ namespace BRIRENEX.Launcher
             m.Headers.Add("X-BRIRENEX-Correo", lic.Correo ?? "");
             m.Headers.Add("X-BRIRENEX-Clave", lic.Clave ?? "");
             m.Headers.Add("X-BRIRENEX-Equipo", Licencia.Equipo());
-            m.Headers.Add("X-BRIRENEX-Producto", "BIMSIONARIO");
+            m.Headers.Add("X-BRIRENEX-Producto", Rutas.Producto);
             m.Headers.Add("X-BRIRENEX-Version", versionLocal ?? "");
             m.Headers.Add("X-BRIRENEX-Lanzador", Rutas.VersionLanzador);
             m.Headers.Add("X-BRIRENEX-Contrato", 1.ToString());
@@ -88,7 +88,7 @@ namespace BRIRENEX.Launcher
         private static async Task<Consulta> ConsultarAsync(LicenciaGuardada lic, string versionLocal, int esperaMs)
         {
             // The package name is fixed and must match the one ProblemaManifiesto requires.
-            string url = Rutas.Config.Servidor + "/api/rutinas/manifest?canal=" + Uri.EscapeDataString(Rutas.Canal) + "&paquete=" + Uri.EscapeDataString("progecad-r27");
+            string url = Rutas.Config.Servidor + "/api/rutinas/manifest?canal=" + Uri.EscapeDataString(Rutas.Canal) + "&paquete=" + Uri.EscapeDataString(Rutas.Paquete);
             using (CancellationTokenSource cts = new CancellationTokenSource(esperaMs))
             using (HttpRequestMessage peticion = new HttpRequestMessage(HttpMethod.Get, url))
             {
@@ -138,8 +138,8 @@ namespace BRIRENEX.Launcher
         private static string ProblemaManifiesto(Manifiesto m)
         {
             if (m == null) { return "vacio"; }
-            if (!string.Equals(m.Paquete, "progecad-r27", StringComparison.OrdinalIgnoreCase))
-                return "paquete " + m.Paquete + " en vez de progecad-r27";
+            if (!string.Equals(m.Paquete, Rutas.Paquete, StringComparison.OrdinalIgnoreCase))
+                return "paquete " + m.Paquete + " en vez de " + Rutas.Paquete;
             // The version becomes a folder name in CarpetaVersion, so only forms like "1.4.2" or
             // "1.4.2-beta.1" pass.
             if (string.IsNullOrEmpty(m.Version) || !VersionValida.IsMatch(m.Version)) return "version no valida '" + m.Version + "'";
@@ -173,7 +173,7 @@ namespace BRIRENEX.Launcher
             {
                 try
                 {
-                    string cuerpo = "{\"canal\":\"" + Rutas.Canal + "\",\"paquete\":\"progecad-r27\",\"version\":\"" + version + "\"}";
+                    string cuerpo = "{\"canal\":\"" + Rutas.Canal + "\",\"paquete\":\"" + Rutas.Paquete + "\",\"version\":\"" + version + "\"}";
                     using (CancellationTokenSource cts = new CancellationTokenSource(10000))
                     using (HttpRequestMessage peticion = new HttpRequestMessage(HttpMethod.Post, Rutas.Config.Servidor + "/api/rutinas/estado"))
                     {
@@ -192,7 +192,7 @@ namespace BRIRENEX.Launcher
         /// <summary>
         /// Arranca la descarga de una version en segundo plano (o devuelve la que ya hay en curso).
         /// </summary>
-        public static Task<bool> EmpezarDescarga(Manifiesto m, Action<long, long> progreso)
+        public static Task<bool> EmpezarDescarga(Manifiesto m, Action<long, long> progreso = null)
         {
             // Same lock as estado.json, so the check-and-start below is atomic among threads of
             // this process.
@@ -553,73 +553,5 @@ namespace BRIRENEX.Launcher
             }
             Directory.Delete(carpeta, true);
         }
-    }
-
-    // ------------------------------------------------------------------ contratos JSON (los nombres son los del servidor)
-
-    [System.Runtime.Serialization.DataContract]
-    internal sealed class Manifiesto
-    {
-        [System.Runtime.Serialization.DataMember(Name = "canal")] public string Canal { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "paquete")] public string Paquete { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "version")] public string Version { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "contrato")] public int Contrato { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "dll")] public string Dll { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "notas_es")] public string NotasEs { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "notas_en")] public string NotasEn { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "url_notas")] public string UrlNotas { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "archivos")] public List<ArchivoManifiesto> Archivos { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "zip_url")] public string ZipUrl { get; set; }
-        /// <summary>
-        /// In bytes. It is 0 when absent, which turns off the size cap during download.
-        /// </summary>
-        [System.Runtime.Serialization.DataMember(Name = "zip_tamano")] public long ZipTamano { get; set; }
-        /// <summary>
-        /// Nullable, so a missing gracia_dias stays distinct from zero.
-        /// </summary>
-        [System.Runtime.Serialization.DataMember(Name = "gracia_dias")] public int? GraciaDias { get; set; }
-
-        /// <summary>
-        /// Falls back to the other language when one is missing.
-        /// </summary>
-        public string Notas(bool espanol) { return espanol ? (NotasEs ?? NotasEn) : (NotasEn ?? NotasEs); }
-    }
-
-    [System.Runtime.Serialization.DataContract]
-    internal sealed class ArchivoManifiesto
-    {
-        [System.Runtime.Serialization.DataMember(Name = "ruta")] public string Ruta { get; set; }
-        /// <summary>
-        /// Exact size in bytes that the extracted file must have.
-        /// </summary>
-        [System.Runtime.Serialization.DataMember(Name = "tamano")] public long Tamano { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "sha256")] public string Sha256 { get; set; }
-    }
-
-    [System.Runtime.Serialization.DataContract]
-    internal sealed class RespuestaError
-    {
-        [System.Runtime.Serialization.DataMember(Name = "error")] public string Error { get; set; }
-        /// <summary>
-        /// Preferred over error when Consultar builds the reason.
-        /// </summary>
-        [System.Runtime.Serialization.DataMember(Name = "motivo")] public string Motivo { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "gracia_dias")] public int? GraciaDias { get; set; }
-    }
-
-    /// <summary>estado.json, en la carpeta del paquete.</summary>
-    [System.Runtime.Serialization.DataContract]
-    internal sealed class EstadoLocal
-    {
-        [System.Runtime.Serialization.DataMember(Name = "activa")] public string Activa { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "anterior")] public string Anterior { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "siguiente")] public string Siguiente { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "version_servidor")] public string VersionServidor { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "ultima_comprobacion")] public string UltimaComprobacion { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "denegada_desde")] public string DenegadaDesde { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "motivo_denegada")] public string MotivoDenegada { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "gracia_dias")] public int? GraciaDias { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "anunciada")] public string Anunciada { get; set; }
-        [System.Runtime.Serialization.DataMember(Name = "aviso_sin_red")] public bool AvisoSinRed { get; set; }
     }
 }
