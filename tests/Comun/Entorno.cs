@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Net;
+using BRIRENEX.Launcher;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BRIRENEX.Pruebas
+{
+    /// <summary>
+    /// Lo que comparten las pruebas de un lanzador: una casa temporal (HOME, XDG_*), lanzador.json
+    /// junto al lanzador apuntando al servidor stand-in (que siempre deniega, con 7 días de gracia)
+    /// y los paquetes que sirve.
+    /// </summary>
+    internal static class Entorno
+    {
+        public static string Casa { get; private set; }
+        public static string Zips => Path.Combine(Casa, "zips");
+        public static string Servidor { get; private set; }
+        public static string CarpetaRutinas => Path.Combine(Path.GetDirectoryName(typeof(Entorno).Assembly.Location), "rutinas");
+
+        public static void Preparar(int puerto)
+        {
+            if (Casa != null) return;
+            Casa = Path.Combine(Path.GetTempPath(), "brirenex-pruebas-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("HOME", Casa);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Casa, "local"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Casa, "roaming"));
+            Directory.CreateDirectory(Zips);
+            Servidor = "http://127.0.0.1:" + puerto;
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(Rutas.RutaLanzador), "lanzador.json"),
+                "{\"servidor\":\"" + Servidor + "\",\"espera_manifiesto_ms\":5000}");
+            global::Servidor.Servidor.Arrancar(puerto, Zips, 7);
+            Assert.Equal(Servidor, Rutas.Config.Servidor);
+        }
+
+        /// <summary>El manifiesto de un paquete de la carpeta, publicado en el servidor stand-in.</summary>
+        public static Manifiesto Publicar(string carpeta, string version)
+            => Json.Leer<Manifiesto>(global::Paquete.Paquete.Empaquetar(carpeta, version, Rutas.Paquete, Zips, Servidor));
+
+        /// <summary>Detrás de la licencia: la descarga la arranca la prueba con el Actualizador del lanzador.</summary>
+        public static void Instalar(string carpeta, string version)
+        {
+            if (Actualizador.Verificar(version) == null)
+                Assert.True(Actualizador.EmpezarDescarga(Publicar(carpeta, version)).Result);
+        }
+
+        /// <summary>licencia_instalador.json como lo deja el instalador.</summary>
+        public static void LicenciaInstalador(string correo = "ana@estudio.es", string clave = "ab-12")
+        {
+            Directory.CreateDirectory(Rutas.CarpetaRoaming);
+            File.WriteAllText(Path.Combine(Rutas.CarpetaRoaming, "licencia_instalador.json"), "{\"Email\":\"" + correo + "\",\"Key\":\"" + clave + "\"}");
+        }
+
+        /// <summary>estado.json con la licencia denegada desde hace tantos días (null: sin denegar).</summary>
+        public static void Denegada(int? dias)
+        {
+            var estado = Actualizador.LeerEstado();
+            estado.DenegadaDesde = dias == null ? null : DateTime.UtcNow.AddDays(-dias.Value).ToString("o");
+            Actualizador.GuardarEstado(estado);
+        }
+
+        public static string Log() => File.ReadAllText(Path.Combine(Registro.Carpeta, "lanzador.log"));
+
+        /// <summary>Un servidor de la prueba que contesta siempre con este código (nunca 200).</summary>
+        public static HttpListener Responder(int puerto, int codigo)
+        {
+            var http = new HttpListener();
+            http.Prefixes.Add("http://127.0.0.1:" + puerto + "/");
+            http.Start();
+            http.BeginGetContext(Contestar, null);
+            return http;
+
+            void Contestar(IAsyncResult r)
+            {
+                try
+                {
+                    var c = http.EndGetContext(r);
+                    c.Response.StatusCode = codigo;
+                    c.Response.Close();
+                    http.BeginGetContext(Contestar, null);
+                }
+                catch { }
+            }
+        }
+    }
+}
