@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using BRIRENEX.Launcher;
 using Xunit;
@@ -27,6 +28,8 @@ namespace BRIRENEX.Pruebas
             Environment.SetEnvironmentVariable("HOME", Casa);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Casa, "local"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Casa, "roaming"));
+            // Sin pantalla, un diálogo falla en Windows Forms en vez de esperar a nadie.
+            Environment.SetEnvironmentVariable("DISPLAY", null);
             Directory.CreateDirectory(Zips);
             Servidor = "http://127.0.0.1:" + puerto;
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(Rutas.RutaLanzador), "lanzador.json"),
@@ -61,7 +64,9 @@ namespace BRIRENEX.Pruebas
             Actualizador.GuardarEstado(estado);
         }
 
-        public static string Log() => File.ReadAllText(Path.Combine(Registro.Carpeta, "lanzador.log"));
+        /// <summary>Cuántas líneas de logs/lanzador.log contienen el texto.</summary>
+        public static int Veces(string texto)
+            => File.ReadAllLines(Path.Combine(Registro.Carpeta, "lanzador.log")).Count(l => l.Contains(texto));
 
         /// <summary>Un servidor de la prueba que contesta siempre con este código (nunca 200).</summary>
         public static HttpListener Responder(int puerto, int codigo)
