@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -21,7 +22,15 @@ namespace BRIRENEX.Pruebas
         public static string Servidor { get; private set; }
         public static string CarpetaRutinas => Path.Combine(Path.GetDirectoryName(typeof(Entorno).Assembly.Location), "rutinas");
 
-        public static void Preparar(int puerto)
+#if Revit_Tests
+        public const int Puerto = 18701;
+#elif AutoCAD_Tests
+        public const int Puerto = 18702;
+#else
+        public const int Puerto = 18703;
+#endif
+
+        public static void Preparar()
         {
             if (Casa != null) return;
             Casa = Path.Combine(Path.GetTempPath(), "brirenex-pruebas-" + Guid.NewGuid().ToString("N"));
@@ -31,10 +40,10 @@ namespace BRIRENEX.Pruebas
             // Sin pantalla, un diálogo falla en Windows Forms en vez de esperar a nadie.
             Environment.SetEnvironmentVariable("DISPLAY", null);
             Directory.CreateDirectory(Zips);
-            Servidor = "http://127.0.0.1:" + puerto;
+            Servidor = "http://127.0.0.1:" + Puerto;
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(Rutas.RutaLanzador), "lanzador.json"),
                 "{\"servidor\":\"" + Servidor + "\",\"espera_manifiesto_ms\":5000}");
-            global::Servidor.Servidor.Arrancar(puerto, Zips, 7);
+            global::Servidor.Servidor.Arrancar(Puerto, Zips, 7);
             Assert.Equal(Servidor, Rutas.Config.Servidor);
         }
 
@@ -67,6 +76,22 @@ namespace BRIRENEX.Pruebas
         /// <summary>Cuántas líneas de logs/lanzador.log contienen el texto.</summary>
         public static int Veces(string texto)
             => File.ReadAllLines(Path.Combine(Registro.Carpeta, "lanzador.log")).Count(l => l.Contains(texto));
+
+        /// <summary>El anfitrión stand-in con este lanzador, en otro proceso: lo que escribe.</summary>
+        public static string Ejecutar(string anfitrion, string entrada)
+        {
+            var exe = Path.Combine(Path.GetDirectoryName(typeof(Entorno).Assembly.Location), anfitrion);
+            var inicio = new ProcessStartInfo("mono", "\"" + exe + "\" \"" + Rutas.RutaLanzador + "\"")
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var p = Process.Start(inicio))
+            {
+                p.StandardInput.Write(entrada);
+                p.StandardInput.Close();
+                var salida = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(60000));
+                return salida;
+            }
+        }
 
         /// <summary>Un servidor de la prueba que contesta siempre con este código (nunca 200).</summary>
         public static HttpListener Responder(int puerto, int codigo)

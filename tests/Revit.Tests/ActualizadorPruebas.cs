@@ -13,7 +13,7 @@ namespace BRIRENEX.Pruebas
 
         public ActualizadorPruebas()
         {
-            Entorno.Preparar(18701);
+            Entorno.Preparar();
             _carpeta = Path.Combine(Entorno.Casa, "modulo-falso");
             Directory.CreateDirectory(Path.Combine(_carpeta, "lib"));
             File.WriteAllText(Path.Combine(_carpeta, "Falso.dll"), "no es un ensamblado");
@@ -71,15 +71,15 @@ namespace BRIRENEX.Pruebas
             Assert.Equal(7, denegada.GraciaDias);
             try
             {
-                using (Entorno.Responder(18711, 404))
-                using (Entorno.Responder(18712, 500))
+                using (Entorno.Responder(Entorno.Puerto + 10, 404))
+                using (Entorno.Responder(Entorno.Puerto + 20, 500))
                 {
-                    Rutas.Config.Servidor = "http://127.0.0.1:18711";
+                    Rutas.Config.Servidor = "http://127.0.0.1:" + (Entorno.Puerto + 10);
                     Assert.Equal(TipoConsulta.SinPaquete, Actualizador.Consultar(lic, null, 5000).Tipo);
-                    Rutas.Config.Servidor = "http://127.0.0.1:18712";
+                    Rutas.Config.Servidor = "http://127.0.0.1:" + (Entorno.Puerto + 20);
                     Assert.Equal(TipoConsulta.SinConexion, Actualizador.Consultar(lic, null, 5000).Tipo);
                 }
-                Rutas.Config.Servidor = "http://127.0.0.1:18713";
+                Rutas.Config.Servidor = "http://127.0.0.1:" + (Entorno.Puerto + 30);
                 Assert.Equal(TipoConsulta.SinConexion, Actualizador.Consultar(lic, null, 5000).Tipo);
             }
             finally { Rutas.Config.Servidor = Entorno.Servidor; }

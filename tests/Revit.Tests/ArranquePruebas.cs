@@ -15,7 +15,7 @@ namespace BRIRENEX.Pruebas
     {
         private const string Version = "1.0.0";
 
-        public ArranquePruebas() => Entorno.Preparar(18701);
+        public ArranquePruebas() => Entorno.Preparar();
 
         /// <summary>OnStartup como lo llama Revit, con la versión ya descargada detrás de la licencia.</summary>
         private static PushButton Arrancar(int? diasDenegada)

@@ -11,7 +11,7 @@ namespace BRIRENEX.Pruebas
 
         public LicenciaPruebas()
         {
-            Entorno.Preparar(18701);
+            Entorno.Preparar();
             Licencia.Borrar();
             Directory.CreateDirectory(Rutas.CarpetaRoaming);
         }
