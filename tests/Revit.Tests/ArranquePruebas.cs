@@ -17,15 +17,17 @@ namespace BRIRENEX.Pruebas
 
         public ArranquePruebas() => Entorno.Preparar();
 
+        private readonly Aplicacion _aplicacion = new Aplicacion();
+        private readonly UIControlledApplication _app = new UIControlledApplication("2027", LanguageType.Spanish);
+
         /// <summary>OnStartup como lo llama Revit, con la versión ya descargada detrás de la licencia.</summary>
-        private static PushButton Arrancar(int? diasDenegada)
+        private PushButton Arrancar(int? diasDenegada)
         {
             Entorno.Instalar(Entorno.CarpetaRutinas, Version);
             Entorno.Denegada(diasDenegada);
             Entorno.LicenciaInstalador();
-            var app = new UIControlledApplication("2027", LanguageType.Spanish);
-            Assert.Equal(Result.Succeeded, new Aplicacion().OnStartup(app));
-            return app.Paneles.Single().Botones.First(b => b.Datos.Name == "info");
+            Assert.Equal(Result.Succeeded, _aplicacion.OnStartup(_app));
+            return _app.Paneles.Single().Botones.First(b => b.Datos.Name == "info");
         }
 
         private static object Crear(string clase) => typeof(Aplicacion).Assembly.GetType(clase, true).GetConstructor(Type.EmptyTypes).Invoke(null);
@@ -53,6 +55,9 @@ namespace BRIRENEX.Pruebas
             Assert.Equal(comandos + 1, Entorno.Veces("[rutinas] comando info"));
             Assert.True(Disponible(boton, true));
             Assert.False(Disponible(boton, false));
+            int cerrado = Entorno.Veces("[rutinas] modulo cerrado");
+            Assert.Equal(Result.Succeeded, _aplicacion.OnShutdown(_app));
+            Assert.Equal(cerrado + 1, Entorno.Veces("[rutinas] modulo cerrado"));
         }
 
         [Fact]
