@@ -58,6 +58,15 @@ namespace BRIRENEX.Pruebas
                 Assert.True(Actualizador.EmpezarDescarga(Publicar(carpeta, version)).Result);
         }
 
+        /// <summary>Antes de arrancar el lanzador: la v1.0.0 del módulo descargada detrás de la licencia, la denegación
+        /// de hace tantos días (null: ninguna) y la licencia del instalador.</summary>
+        public static void AntesDeArrancar(int? diasDenegada)
+        {
+            Instalar(CarpetaRutinas, "1.0.0");
+            Denegada(diasDenegada);
+            LicenciaInstalador();
+        }
+
         /// <summary>licencia_instalador.json como lo deja el instalador.</summary>
         public static void LicenciaInstalador(string correo = "ana@estudio.es", string clave = "ab-12")
         {

@@ -10,9 +10,7 @@ namespace BRIRENEX.Pruebas
 
         private static string Arrancar(int? diasDenegada, string ordenes)
         {
-            Entorno.Instalar(Entorno.CarpetaRutinas, "1.0.0");
-            Entorno.Denegada(diasDenegada);
-            Entorno.LicenciaInstalador();
+            Entorno.AntesDeArrancar(diasDenegada);
             return Entorno.Ejecutar("ProgeCAD.exe", ordenes);
         }
 

@@ -23,9 +23,7 @@ namespace BRIRENEX.Pruebas
         /// <summary>OnStartup como lo llama Revit, con la versión ya descargada detrás de la licencia.</summary>
         private PushButton Arrancar(int? diasDenegada)
         {
-            Entorno.Instalar(Entorno.CarpetaRutinas, Version);
-            Entorno.Denegada(diasDenegada);
-            Entorno.LicenciaInstalador();
+            Entorno.AntesDeArrancar(diasDenegada);
             Assert.Equal(Result.Succeeded, _aplicacion.OnStartup(_app));
             return _app.Paneles.Single().Botones.First(b => b.Datos.Name == "info");
         }
