@@ -247,17 +247,23 @@ namespace BRIRENEX.Launcher
             Ventanas.Progreso ventana = new Ventanas.Progreso(Textos.T("descargando", m.Version));
             Task<bool> tarea = Actualizador.EmpezarDescarga(m, ventana.Avanzar);
             // The continuation re-reads the state from disk, since startup may have saved it in
-            // the meantime. It marks the version as pending unless it is already active.
+            // the meantime, and marks startup's copy too, which startup may still save: both under
+            // the state lock, so neither save undoes the other. It marks the version as pending
+            // unless it is already active.
             tarea.ContinueWith(t =>
             {
                 if (t.Status == TaskStatus.RanToCompletion && t.Result)
                 {
                     // Llegó aunque el arranque ya siguiera: queda para el próximo.
-                    EstadoLocal ahora = Actualizador.LeerEstado();
-                    if (ahora.Activa != m.Version)
+                    lock (Actualizador.CerrojoEstado)
                     {
-                        ahora.Siguiente = m.Version;
-                        Actualizador.GuardarEstado(ahora);
+                        EstadoLocal ahora = Actualizador.LeerEstado();
+                        if (ahora.Activa != m.Version)
+                        {
+                            ahora.Siguiente = m.Version;
+                            Actualizador.GuardarEstado(ahora);
+                        }
+                        if (estado.Activa != m.Version) estado.Siguiente = m.Version;
                     }
                 }
             });

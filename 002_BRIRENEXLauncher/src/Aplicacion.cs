@@ -274,7 +274,7 @@ namespace BRIRENEX.Launcher
                     // On a timeout or failure the download keeps running and becomes the next
                     // version when it completes.
                     if (bajada.Wait(TimeSpan.FromSeconds(Rutas.Config.EsperaDescargaSegundos)) && bajada.Result) requerida = manifiesto.Version;
-                    else SiguienteAlAcabar(bajada, manifiesto.Version);   // el arranque no la espera: la próxima vez
+                    else SiguienteAlAcabar(bajada, manifiesto.Version, estado);   // el arranque no la espera: la próxima vez
                 }
                 else
                 {
@@ -284,7 +284,7 @@ namespace BRIRENEX.Launcher
                     // A shorter wait applies here because a valid local version can be loaded
                     // instead.
                     if (bajada.Wait(TimeSpan.FromSeconds(EsperaConVersionSegundos)) && bajada.Result) requerida = manifiesto.Version;
-                    else { SiguienteAlAcabar(bajada, manifiesto.Version); Mensaje(Textos.T("segundoPlano", manifiesto.Version)); }
+                    else { SiguienteAlAcabar(bajada, manifiesto.Version, estado); Mensaje(Textos.T("segundoPlano", manifiesto.Version)); }
                 }
             }
 
@@ -376,16 +376,21 @@ namespace BRIRENEX.Launcher
 
         // La descarga sigue hasta el final y, si acaba bien, la versión queda como siguiente
         // para el próximo arranque, salvo que ya sea la activa.
-        private static void SiguienteAlAcabar(Task<bool> tarea, string version)
+        private static void SiguienteAlAcabar(Task<bool> tarea, string version, EstadoLocal enArranque)
         {
-            // This runs after startup has returned. It re-reads the state so it does not write
-            // back the copy held by Arrancar. A failed or cancelled download changes nothing.
+            // This may run before or after Arrancar saves. Under the state lock it re-reads the
+            // state and also marks the copy held by Arrancar, so neither save undoes the other. A
+            // failed or cancelled download changes nothing.
             tarea.ContinueWith(t =>
             {
                 if (t.Status == TaskStatus.RanToCompletion && t.Result)
                 {
-                    var e = Actualizador.LeerEstado();
-                    if (e.Activa != version) { e.Siguiente = version; Actualizador.GuardarEstado(e); }
+                    lock (Actualizador.CerrojoEstado)
+                    {
+                        var e = Actualizador.LeerEstado();
+                        if (e.Activa != version) { e.Siguiente = version; Actualizador.GuardarEstado(e); }
+                        if (enArranque.Activa != version) enArranque.Siguiente = version;
+                    }
                 }
             });
         }

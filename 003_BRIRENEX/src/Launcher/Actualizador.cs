@@ -37,7 +37,7 @@ namespace BRIRENEX.Launcher
         /// <summary>
         /// One lock guards both the download slot and estado.json.
         /// </summary>
-        private static readonly object CerrojoEstado = new object();
+        internal static readonly object CerrojoEstado = new object();
         private static readonly HttpClient Http = CrearHttp();
 
         /// <summary>La descarga que hay en curso (o la ultima), y su version.</summary>
@@ -499,10 +499,10 @@ namespace BRIRENEX.Launcher
                     // The random suffix stops two writers from sharing one temporary file.
                     string temporal = ruta + "." + Guid.NewGuid().ToString("N").Substring(0, 6) + ".tmp";
                     File.WriteAllBytes(temporal, Json.Escribir(estado));
-                    // File.Move without overwrite throws if the target exists, hence the delete
-                    // first.
-                    if (File.Exists(ruta)) { File.Delete(ruta); }
-                    File.Move(temporal, ruta);
+                    // File.Replace puts the new file in place in one step, so another instance never
+                    // finds estado.json missing; File.Move only for the first save.
+                    if (File.Exists(ruta)) { File.Replace(temporal, ruta, null); }
+                    else { File.Move(temporal, ruta); }
                 }
                 catch (Exception ex) { Registro.Escribir("No se pudo guardar estado.json: " + ex.Message); }
             }

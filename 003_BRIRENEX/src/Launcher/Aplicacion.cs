@@ -253,7 +253,7 @@ namespace BRIRENEX.Launcher
                     if (dl.Wait(TimeSpan.FromSeconds(Rutas.Config.EsperaDescargaSegundos)) && dl.Result)
                         descargada = m.Version;
                     else
-                        SiguienteAlAcabar(dl, m.Version); // termina y se activa a la siguiente apertura
+                        SiguienteAlAcabar(dl, m.Version, estado); // termina y se activa a la siguiente apertura
                 }
                 else
                 {
@@ -262,7 +262,7 @@ namespace BRIRENEX.Launcher
                         descargada = m.Version;
                     else
                     {
-                        SiguienteAlAcabar(dl, m.Version);
+                        SiguienteAlAcabar(dl, m.Version, estado);
                         Mensaje(Textos.T("segundoPlano", m.Version));
                     }
                 }
@@ -354,20 +354,25 @@ namespace BRIRENEX.Launcher
         }
 
         /// <summary>Al terminar una descarga que tardó, se deja por si para la próxima apertura.</summary>
-        private static void SiguienteAlAcabar(Task<bool> tarea, string version)
+        private static void SiguienteAlAcabar(Task<bool> tarea, string version, EstadoLocal enArranque)
         {
-            // Runs whenever the task ends, possibly after Arrancar has saved. It therefore reads
-            // the state afresh. Faulted, cancelled or false results change nothing, and a version
-            // that is already active is not marked pending.
+            // Runs whenever the task ends, before or after Arrancar saves. Under the state lock it
+            // marks the state read afresh and Arrancar's copy, so neither save undoes the other.
+            // Faulted, cancelled or false results change nothing, and a version that is already
+            // active is not marked pending.
             tarea.ContinueWith(t =>
             {
                 if (t.Status == TaskStatus.RanToCompletion && t.Result)
                 {
-                    var estado = Actualizador.LeerEstado();
-                    if (estado.Activa != version)
+                    lock (Actualizador.CerrojoEstado)
                     {
-                        estado.Siguiente = version;
-                        Actualizador.GuardarEstado(estado);
+                        var estado = Actualizador.LeerEstado();
+                        if (estado.Activa != version)
+                        {
+                            estado.Siguiente = version;
+                            Actualizador.GuardarEstado(estado);
+                        }
+                        if (enArranque.Activa != version) enArranque.Siguiente = version;
                     }
                 }
             });
