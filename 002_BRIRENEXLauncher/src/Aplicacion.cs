@@ -119,7 +119,7 @@ namespace BRIRENEX.Launcher
                 // the primary language and 0x0A is Spanish, so every Spanish variant (0x040A,
                 // 0x0C0A…) selects Spanish. If the product LCID cannot be read, the Windows UI
                 // culture decides.
-                Rutas.AnioRevit = AnioAutoCad();
+                Rutas.AnioAutoCad = AnioAutoCad();
                 // El idioma lo decide la instalación de AutoCAD, no el del SO (que puede ser inglés).
                 try { Textos.Espanol = ((int)Autodesk.AutoCAD.Runtime.SystemObjects.DynamicLinker.ProductLcid & 0x3FF) == 0x0A; }
                 catch { Textos.Espanol = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "es"; }
@@ -320,7 +320,7 @@ namespace BRIRENEX.Launcher
                 if (consulta.Tipo == TipoConsulta.Denegada)
                     Alerta(Textos.T("bloqueada", consulta.Motivo));
                 else if (consulta.Tipo == TipoConsulta.SinPaquete)
-                    Alerta(Textos.T("sinPublicar", Rutas.AnioRevit));
+                    Alerta(Textos.T("sinPublicar", Rutas.AnioAutoCad));
                 else if (consulta.Tipo == TipoConsulta.SinConexion && !estado.AvisoSinRed)
                 {
                     Alerta(Textos.T("primerArranqueSinRed"));

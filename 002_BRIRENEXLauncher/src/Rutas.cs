@@ -23,12 +23,12 @@ namespace BRIRENEX.Launcher
         /// El año de este AutoCAD, detectado al arrancar con la versión del programa (25.x =
         /// AutoCAD 2025); vacío si no se pudo detectar.
         /// </summary>
-        public static string AnioRevit { get; set; } = "";
+        public static string AnioAutoCad { get; set; } = "";
 
         /// <summary>
         /// When the year was not detected, this is just "autocad".
         /// </summary>
-        public static string Canal => "autocad" + AnioRevit;
+        public static string Canal => "autocad" + AnioAutoCad;
         public static string Base => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRIRENEX", "AutoCAD");
         public static string CarpetaPaquete => Path.Combine(Base, Paquete);
         public static string CarpetaRoaming => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BRIRENEX");

@@ -104,7 +104,7 @@ namespace BRIRENEX.Launcher
             {
                 // Must come before the log line below, because Rutas.Canal is built from this
                 // year.
-                Rutas.AnioRevit = AnioAutoCad();
+                Rutas.AnioAutoCad = AnioAutoCad();
                 // Any UI language other than Spanish gets the English texts.
                 Textos.Espanol = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "es";
                 Registro.Escribir("---- Arranque progeCAD. Lanzador " + Rutas.VersionLanzador
@@ -291,7 +291,7 @@ namespace BRIRENEX.Launcher
             {
                 Actualizador.GuardarEstado(estado);
                 if (consulta.Tipo == TipoConsulta.Denegada) Alerta(Textos.T("bloqueada", consulta.Motivo));
-                else if (consulta.Tipo == TipoConsulta.SinPaquete) Alerta(Textos.T("sinPublicar", Rutas.AnioRevit));
+                else if (consulta.Tipo == TipoConsulta.SinPaquete) Alerta(Textos.T("sinPublicar", Rutas.AnioAutoCad));
                 else if (consulta.Tipo == TipoConsulta.SinConexion && !estado.AvisoSinRed)
                 {
                     Alerta(Textos.T("primerArranqueSinRed"));

@@ -319,7 +319,7 @@ internal static class Registro
                 Directory.CreateDirectory(Carpeta);
                 // Rotating before appending means the new line starts a fresh lanzador.log.
                 Rotar();
-                string linea = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{Rutas.AnioRevit}] {texto}{Environment.NewLine}";
+                string linea = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{Rutas.AnioAutoCad}] {texto}{Environment.NewLine}";
                 // UTF-8 without a BOM, so appended chunks never embed a BOM mid-file.
                 File.AppendAllText(Archivo, linea, new UTF8Encoding(false));
             }

@@ -11,7 +11,7 @@ namespace BRIRENEX.Launcher
         public const string ServidorPorDefecto = "https://rutinas-worker.example";
 
         /// <summary>Canal de actualización. AutoCAD 2027 se usa como carril principal.</summary>
-        public static string Canal => "progecad" + AnioRevit;
+        public static string Canal => "progecad" + AnioAutoCad;
 
         /// <summary>Producto de rutinas en el Worker. No cambia aunque cambie el canal de empaquetado.</summary>
         public const string Producto = "BIMSIONARIO";
@@ -21,7 +21,7 @@ namespace BRIRENEX.Launcher
         public const string Paquete = "progecad-r27";
 
         /// <summary>Año AutoCAD activo. Ficha 27.</summary>
-        public static string AnioRevit { get; set; } = "";
+        public static string AnioAutoCad { get; set; } = "";
 
         /// <summary>
         /// Filled on first access and kept for the session, so edits to lanzador.json take effect
