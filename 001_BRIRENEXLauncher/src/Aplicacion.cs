@@ -36,7 +36,7 @@ namespace BRIRENEX.Launcher
                 Textos.Espanol = application.ControlledApplication.Language
                     == Autodesk.Revit.ApplicationServices.LanguageType.Spanish;
                 Registro.Escribir("---- Arranque. Lanzador " + Rutas.VersionLanzador
-                    + ", canal " + Rutas.Canal + ", paquete net10.");
+                    + ", canal " + Rutas.Canal + ", paquete " + Rutas.Paquete + ".");
                 Arrancar(application);
             }
             catch (Exception e)

@@ -19,7 +19,7 @@ namespace BRIRENEX.Launcher
         /// </summary>
         public int VersionContrato => 1;
         public string Canal => Rutas.Canal;
-        public string Paquete => "net10";
+        public string Paquete => Rutas.Paquete;
         public string Version => _m.Version;
         public string CarpetaVersion { get; }
         public string RutaEnsambladoComandos => Rutas.RutaLanzador;

@@ -149,7 +149,7 @@ internal static class Ventanas
         var estado = Actualizador.LeerEstado();
         Linea("acercaInstalada", ctx?.Version ?? Textos.T("desconocida"));
         Label lServidor = Linea("acercaServidor", estado.VersionServidor ?? Textos.T("desconocida"));
-        Linea("acercaCanal", Rutas.Canal + " (net10)");
+        Linea("acercaCanal", Rutas.Canal + " (" + Rutas.Paquete + ")");
         Label lLicencia = Linea("acercaLicencia", EstadoLicencia());
         Linea("acercaLanzador", Rutas.VersionLanzador);
 
