@@ -17,7 +17,7 @@ namespace BRIRENEX.Launcher
         /// <summary>
         /// The contract version is fixed at 1 for this launcher.
         /// </summary>
-        public int VersionContrato => 1;
+        public int VersionContrato => BRIRENEX.Contrato.VersionContrato.Numero;
         public string Canal => Rutas.Canal;
         public string Paquete => Rutas.Paquete;
         public string Version => _m.Version;

@@ -11,6 +11,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using BRIRENEX.Contrato;
 
 namespace BRIRENEX.Launcher
 {
@@ -63,7 +64,7 @@ namespace BRIRENEX.Launcher
             m.Headers.Add("X-BRIRENEX-Producto", Rutas.Producto);
             m.Headers.Add("X-BRIRENEX-Version", versionLocal ?? "");
             m.Headers.Add("X-BRIRENEX-Lanzador", Rutas.VersionLanzador);
-            m.Headers.Add("X-BRIRENEX-Contrato", 1.ToString());
+            m.Headers.Add("X-BRIRENEX-Contrato", VersionContrato.Numero.ToString());
         }
 
         // ------------------------------------------------------------------ consulta
@@ -98,7 +99,7 @@ namespace BRIRENEX.Launcher
                     // The body is read before the status check because error responses carry a
                     // RespuestaError with motivo and gracia_dias.
                     byte[] datos = await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-                    if ((int)resp.StatusCode == 200)
+                    if (resp.StatusCode == System.Net.HttpStatusCode.OK)
                     {
                         Manifiesto m = Json.Leer<Manifiesto>(datos);
                         string malo = ProblemaManifiesto(m);
@@ -144,8 +145,8 @@ namespace BRIRENEX.Launcher
             // "1.4.2-beta.1" pass.
             if (string.IsNullOrEmpty(m.Version) || !VersionValida.IsMatch(m.Version)) return "version no valida '" + m.Version + "'";
             // Must equal the contract number sent in the X-BRIRENEX-Contrato header.
-            if (m.Contrato != 1)
-                return "el paquete usa el contrato " + m.Contrato + " y este lanzador el " + 1 + ": hay que reinstalar el lanzador";
+            if (m.Contrato != VersionContrato.Numero)
+                return "el paquete usa el contrato " + m.Contrato + " y este lanzador el " + VersionContrato.Numero + ": hay que reinstalar el lanzador";
             if (m.Archivos == null || m.Archivos.Count == 0) return "sin archivos";
             // The DLL path must match a listed path exactly as written, slashes included, ignoring
             // case.
