@@ -123,7 +123,7 @@ namespace BRIRENEX.Launcher
                     break;
             }
 
-            // Way B: si la licencia da acceso y la nueva versión aún no está lista, se descarga
+            // Si la licencia da acceso y la nueva versión aún no está lista, se descarga
             // y se activa ya, en esta misma sesión.
             string versionAbrir = null;
             if (consulta.Tipo == TipoConsulta.Ok)
@@ -238,7 +238,7 @@ namespace BRIRENEX.Launcher
             catch (Exception ex) { Registro.Escribir("Aviso al inicializar: " + ex.Message); }
         }
 
-        // ----- Way B -----
+        // ----- Descarga al arrancar -----
 
         // Descarga la versión de una y espera, con el límite configurado. Lo que no de tiempo
         // termina bajándose en segundo plano y se activa en el siguiente arranque.

@@ -21,7 +21,7 @@ namespace BRIRENEX.Launcher
         [DataMember(Name = "notas_en")] public string NotasEn { get; set; }
         [DataMember(Name = "url_notas")] public string UrlNotas { get; set; }
         [DataMember(Name = "archivos")] public List<ArchivoManifiesto> Archivos { get; set; }
-        // Puede faltar: las versiones publicadas antes de Way B no lo traen y se siguen sirviendo.
+        // Puede faltar: las versiones publicadas antes de la descarga al arrancar no lo traen y se siguen sirviendo.
         [DataMember(Name = "zip_url")] public string ZipUrl { get; set; }
         [DataMember(Name = "zip_tamano")] public long ZipTamano { get; set; }
         // Días de gracia con la licencia caída antes de bloquear el módulo. Lo lleva la respuesta.
