@@ -163,18 +163,18 @@ internal static class Ventanas
         {
             bBuscar.Enabled = false;
             resultado.Text = Textos.T("acercaBuscando");
-            string verdad;
+            string respuesta;
             try
             {
-                verdad = await Aplicacion.BuscarActualizaciones();
+                respuesta = await Aplicacion.BuscarActualizaciones();
             }
             catch (Exception ex)
             {
-                verdad = ex.Message;
+                respuesta = ex.Message;
             }
             // The dialog may have been closed during the await.
             if (f.IsDisposed) return;
-            resultado.Text = verdad;
+            resultado.Text = respuesta;
             // The state is read again because the check may have updated the stored server version
             // and licence state.
             lServidor.Text = Actualizador.LeerEstado().VersionServidor ?? Textos.T("desconocida");

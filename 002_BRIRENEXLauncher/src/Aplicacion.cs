@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
-using IApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using App = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 [assembly: ExtensionApplication(typeof(BRIRENEX.Launcher.Aplicacion))]
 
@@ -125,7 +125,7 @@ namespace BRIRENEX.Launcher
                 catch { Textos.Espanol = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "es"; }
                 Registro.Escribir("---- Arranque AutoCAD. Lanzador " + Rutas.VersionLanzador + ", canal " + Rutas.Canal + ", paquete " + Rutas.Paquete + ".");
                 // La carga espera a que AutoCAD esté libre.
-                IApp.Idle += AlEstarLibre;
+                App.Idle += AlEstarLibre;
             }
             catch (Exception ex)
             {
@@ -142,7 +142,7 @@ namespace BRIRENEX.Launcher
         {
             // The handler is unsubscribed before any work, so an exception in Arrancar cannot make
             // it run again on every later Idle.
-            IApp.Idle -= AlEstarLibre;
+            App.Idle -= AlEstarLibre;
             if (_arrancado) return;
             _arrancado = true;
             try { Arrancar(); }
@@ -156,7 +156,7 @@ namespace BRIRENEX.Launcher
         {
             try
             {
-                var v = IApp.Version;                       // 24.x, 25.x, 26.x… (AutoCAD 2025 es el 25.x)
+                var v = App.Version;                       // 24.x, 25.x, 26.x… (AutoCAD 2025 es el 25.x)
                 // Worked values: 24.0 → 2021, 24.3 → 2024, 25.0 → 2025, 25.1 → 2026, 26.0 → 2027,
                 // 26.1 → 2028, 27.0 → 2029.
                 int anio = v.Major == 24 ? 2021 + v.Minor
@@ -170,13 +170,13 @@ namespace BRIRENEX.Launcher
         private static void Mensaje(string texto)
         {
             // With no document open the text is dropped, and any error is swallowed.
-            try { IApp.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(texto); } catch { }
+            try { App.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(texto); } catch { }
         }
 
         // Si el diálogo de aviso falla, el texto va a la línea de comandos para que no se pierda.
         private static void Alerta(string texto)
         {
-            try { IApp.ShowAlertDialog(Textos.T("titulo") + "\n\n" + texto); }
+            try { App.ShowAlertDialog(Textos.T("titulo") + "\n\n" + texto); }
             catch { Mensaje("\n" + texto); }
         }
 
@@ -419,10 +419,10 @@ namespace BRIRENEX.Launcher
             var ensamblado = Path.Combine(carpeta, m.Dll.Replace('/', '\\'));
             try
             {
-                var resolventes = AssemblyLoadContext.GetLoadContext(typeof(Aplicacion).Assembly) ?? AssemblyLoadContext.Default;
+                var contexto = AssemblyLoadContext.GetLoadContext(typeof(Aplicacion).Assembly) ?? AssemblyLoadContext.Default;
                 // Dependencies that the launcher's load context cannot find are looked up by
                 // simple name in the version folder. Returning null lets resolution fail as usual.
-                resolventes.Resolving += (ctx, nombre) =>
+                contexto.Resolving += (ctx, nombre) =>
                 {
                     try
                     {
@@ -433,7 +433,7 @@ namespace BRIRENEX.Launcher
                 };
                 // Any exception while loading shows an alert and returns false, leaving the
                 // version unloaded.
-                PonerEnMarcha(resolventes.LoadFromAssemblyPath(ensamblado));
+                PonerEnMarcha(contexto.LoadFromAssemblyPath(ensamblado));
                 return true;
             }
             catch (Exception ex)
@@ -457,7 +457,7 @@ namespace BRIRENEX.Launcher
             catch (ReflectionTypeLoadException ex) { tipos = ex.Types.Where(t => t != null).ToArray(); }
 
             // DeclaredOnly means each method is seen once, in the type that declares it.
-            int yaExistian = 0, registrados = 0, con_error = 0;
+            int yaExistian = 0, registrados = 0, conError = 0;
             foreach (var tipo in tipos)
             foreach (var metodo in tipo.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly))
             {
@@ -469,21 +469,20 @@ namespace BRIRENEX.Launcher
                 if (Utils.IsCommandDefined(atributo.GlobalName)) { yaExistian++; continue; }
                 try
                 {
-                    var m = metodo;
                     // Without a GroupName the command goes into the group "BRIRENEX". GlobalName
                     // serves as both the global and the local name.
                     Utils.AddCommand(string.IsNullOrEmpty(atributo.GroupName) ? "BRIRENEX" : atributo.GroupName,
                         atributo.GlobalName, atributo.GlobalName, atributo.Flags,
-                        new CommandCallback(() => Invocar(m)));
+                        new CommandCallback(() => Invocar(metodo)));
                     registrados++;
                 }
                 catch (Exception ex)
                 {
-                    con_error++;
+                    conError++;
                     Registro.Escribir("No se pudo registrar " + atributo.GlobalName + ": " + ex.Message);
                 }
             }
-            Registro.Escribir("Comandos: " + yaExistian + " ya registrados por AutoCAD, " + registrados + " registrados por el lanzador" + (con_error > 0 ? ", " + con_error + " con error" : "") + ".");
+            Registro.Escribir("Comandos: " + yaExistian + " ya registrados por AutoCAD, " + registrados + " registrados por el lanzador" + (conError > 0 ? ", " + conError + " con error" : "") + ".");
 
             // 'Initialize' del módulo: la clase del atributo [ExtensionApplication] del ensamblado
             // o, si no se puede leer, la única clase que implementa IExtensionApplication.

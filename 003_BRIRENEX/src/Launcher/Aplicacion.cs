@@ -68,10 +68,9 @@ namespace BRIRENEX.Launcher
                 estado.DenegadaDesde = null;
                 Actualizador.GuardarEstado(estado);
 
-                var version = VersionCargada();
                 // Compared with what this session loaded, not with the saved state. With nothing
                 // loaded the value is "", so any server version goes on to the download.
-                if (m.Version == version) return Textos.T("acercaAlDia", m.Version);
+                if (m.Version == VersionCargada()) return Textos.T("acercaAlDia", m.Version);
 
                 if (Actualizador.Verificar(m.Version) == null)
                 {
